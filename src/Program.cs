@@ -51,14 +51,14 @@ namespace GreenReader
             // Files that vanish before being read are reported here and add no CSV line.
             if (File.Exists(fileBankDirectory + fileName))
             {
-                Bitmap bmp = new Bitmap(fileBankDirectory + fileName);
+                using Bitmap bmp = new Bitmap(fileBankDirectory + fileName);
                 int w = bmp.Width;
                 int h = bmp.Height;
                 int pixelCount = 0;
                 // The sums are longs because each can reach 255 times the pixel count, which
                 // overflows an int for large photos.
                 long r = 0, g = 0, b = 0;
-                Bitmap output = new Bitmap(w, h);
+                using Bitmap output = new Bitmap(w, h);
 
                 for (int i = 0; i < w; i++)
                 {
@@ -226,10 +226,10 @@ namespace GreenReader
 
                     Console.WriteLine("-Conversion done.");
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     Console.SetCursorPosition(fileName.Length + 14, Console.CursorTop - 1);
-                    Console.WriteLine("-File is not an image.");
+                    Console.WriteLine(e is ArgumentException ? "-File is not an image." : "-" + e.Message);
                 }
                 Console.Write(new string(' ', Console.WindowWidth));
                 Console.SetCursorPosition(0, Console.CursorTop - 1);
