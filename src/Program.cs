@@ -45,7 +45,7 @@ namespace GreenReader
         {
             var dir = Directory.GetCurrentDirectory();
             var fileBankDirectory = dir + "/fileBank";
-            var trashBankDirectory = dir + "/checkedBank";
+            var checkedBankDirectory = dir + "/checkedBank";
             var meanColorsDirectory = dir + "/meanColors";
 
             // Files that vanish before being read are reported here and add no CSV line.
@@ -76,7 +76,7 @@ namespace GreenReader
                 }
                 // The grayscale copy must be saved here, because the same bitmap is overwritten
                 // with the mean color below.
-                output.Save(trashBankDirectory + fileName, System.Drawing.Imaging.ImageFormat.Png);
+                output.Save(checkedBankDirectory + fileName, System.Drawing.Imaging.ImageFormat.Png);
 
                 // pixelCount is at least 1 for any loaded bitmap. The integer division truncates,
                 // e.g. a red sum of 1000 over 3 pixels gives 333.
@@ -90,16 +90,16 @@ namespace GreenReader
                                                  Color.FromArgb(level3[0], level3[1], level3[2]),
                                                  Color.FromArgb(level4[0], level4[1], level4[2]),
                                                  Color.FromArgb(level5[0], level5[1], level5[2])};
-                double[] cArr = new double[palette.Length];
+                double[] distances = new double[palette.Length];
                 for (int i = 0; i < palette.Length; i++)
-                    cArr[i] = CompareColors(mean, palette[i]);
+                    distances[i] = CompareColors(mean, palette[i]);
                 
                 
                 for (int i = 0; i < palette.Length; i++)
                 {
                     // On a tie the lowest index wins, so a mean equally close to two references
                     // gets the lower level. Index i maps to level i + 2, so index 0 is Level 2.
-                    if (cArr.Min() == cArr[i])
+                    if (distances.Min() == distances[i])
                     {
                         outToCsv += fileName + ",Level " + (i + 2) + "\n";
                         break;
@@ -202,7 +202,7 @@ namespace GreenReader
             float progress = (float)(100 * count) / (float)fileArray.Length;
             Console.WriteLine("Reading at \"{0}\"\n", dir + "\\fileBank");
             Console.WriteLine("Progress at {0}%", String.Format("{0:00.00}", progress));
-            foreach (String single in fileArray)
+            foreach (String filePath in fileArray)
             {
                 count++;
                 progress = (float)(100 * count) / (float)fileArray.Length;
@@ -214,7 +214,7 @@ namespace GreenReader
                 Console.Write(new string(' ', Console.WindowWidth));
                 Console.SetCursorPosition(0, Console.CursorTop - 1);
                 //cheap how to trim string
-                string fileName = single.Remove(0, (dir + "/fileBank").Length);
+                string fileName = filePath.Remove(0, (dir + "/fileBank").Length);
                 Console.WriteLine("Currently at \"{0}\"", fileName);
 
                 try
