@@ -25,20 +25,10 @@ namespace GreenReader
          {
              //1. convert color to RGB values,
              //2. find the euclidian distance between them.
-             float r1 = (float)x.R;
-             float g1 = (float)x.G;
-             float b1 = (float)x.B;
-             float r2 = (float)y.R;
-             float g2 = (float)y.G;
-             float b2 = (float)y.B;
-
-
-             double d3i = (double)r2 - (double)r1;
-             double d2i = (double)g2 - (double)g1;
-             double d1i = (double)b2 - (double)b1;
-             double dist = Math.Sqrt(d3i * d3i + d2i * d2i + d1i * d1i);
-
-             return dist;
+             double dR = y.R - x.R;
+             double dG = y.G - x.G;
+             double dB = y.B - x.B;
+             return Math.Sqrt(dR * dR + dG * dG + dB * dB);
          }
 
         private static void ReadFile(string fileName)
